@@ -10,7 +10,7 @@ using UnityEngine;
 namespace ShopkeeperRules;
 
 [BepInPlugin(PluginGuid, PluginName, PluginVersion)]
-[BepInDependency("modauthor.repoconfig", BepInDependency.DependencyFlags.SoftDependency)]
+[BepInDependency(RepoConfigLocalization.RepoConfigGuid, BepInDependency.DependencyFlags.SoftDependency)]
 public sealed class Plugin : BaseUnityPlugin
 {
     public const string PluginGuid = "ralvalia.ShopkeeperRules";

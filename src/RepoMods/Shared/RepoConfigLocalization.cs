@@ -24,7 +24,7 @@ namespace RepoMods.Shared;
 internal sealed class RepoConfigLocalization
 {
     internal const string RepoConfigGuid = "nickklmao.repoconfig";
-    private const string MenuLibGuid = "nickklmao.menulib";
+    internal const string MenuLibGuid = "nickklmao.menulib";
 
     /// <summary>
     /// The Harmony postfixes are static, so they reach the running instance through this field.

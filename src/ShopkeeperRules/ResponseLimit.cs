@@ -1,0 +1,9 @@
+namespace ShopkeeperRules;
+
+/// <summary>The furthest the shopkeeper goes against shop violations.</summary>
+internal enum ResponseLimit
+{
+    WarnAndShoot,
+    WarnOnly,
+    DoNothing,
+}
