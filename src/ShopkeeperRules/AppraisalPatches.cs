@@ -22,16 +22,16 @@ internal static class AppraisalPatches
 
     internal static void Apply(Harmony harmony)
     {
-        PatchTools.PatchKeeper(harmony, "ItemPresentationCanStart", Hook(nameof(CanPresent)), null, null, null);
-        PatchTools.PatchKeeper(harmony, "ItemPresentationTargetValid", null, First(nameof(ReplaceAttemptLimit)), null, null);
-        PatchTools.PatchKeeper(harmony, "ItemNoticeStart", null, First(nameof(ReplaceAttemptLimit)), Hook(nameof(AfterNoticeStart)), null);
-        PatchTools.PatchKeeper(harmony, "TryStartItemDiscount", null, First(nameof(ReplaceAttemptLimit)), null, null);
-        PatchTools.PatchKeeper(harmony, "ItemDenyPhysics", null, First(nameof(ReplaceAttemptLimit)), null, null);
-        PatchTools.PatchKeeper(harmony, "UpdateStateRPC", null, First(nameof(ReplaceCounterClamp)), null, null);
-        PatchTools.PatchKeeper(harmony, "ItemVerdictPositiveGet", null, First(nameof(ReplaceVerdictRoll)), null, null);
-        PatchTools.PatchKeeper(harmony, "ItemMeleeAttackTrySetup", Hook(nameof(CanAttack)), null, null, null);
-        PatchTools.PatchKeeper(harmony, "ItemDislikeAffectApply", Hook(nameof(CanDestroyItem)), null, null, null);
-        PatchTools.PatchKeeper(harmony, "ItemDiscountApply", Hook(nameof(BeforeDiscount)), null, null, Hook(nameof(RestoreDiscount)));
+        PatchTools.PatchKeeper(harmony, "ItemPresentationCanStart", Hook(nameof(CanPresent)));
+        PatchTools.PatchKeeper(harmony, "ItemPresentationTargetValid", transpiler: First(nameof(ReplaceAttemptLimit)));
+        PatchTools.PatchKeeper(harmony, "ItemNoticeStart", transpiler: First(nameof(ReplaceAttemptLimit)), postfix: Hook(nameof(AfterNoticeStart)));
+        PatchTools.PatchKeeper(harmony, "TryStartItemDiscount", transpiler: First(nameof(ReplaceAttemptLimit)));
+        PatchTools.PatchKeeper(harmony, "ItemDenyPhysics", transpiler: First(nameof(ReplaceAttemptLimit)));
+        PatchTools.PatchKeeper(harmony, "UpdateStateRPC", transpiler: First(nameof(ReplaceCounterClamp)));
+        PatchTools.PatchKeeper(harmony, "ItemVerdictPositiveGet", transpiler: First(nameof(ReplaceVerdictRoll)));
+        PatchTools.PatchKeeper(harmony, "ItemMeleeAttackTrySetup", Hook(nameof(CanAttack)));
+        PatchTools.PatchKeeper(harmony, "ItemDislikeAffectApply", Hook(nameof(CanDestroyItem)));
+        PatchTools.PatchKeeper(harmony, "ItemDiscountApply", Hook(nameof(BeforeDiscount)), finalizer: Hook(nameof(RestoreDiscount)));
     }
 
     private static void AfterNoticeStart(ShopKeeper __instance) => Plugin.CaptureAppraisal(__instance);
